@@ -909,7 +909,7 @@ namespace xView3D_Interface
         /// <summary>
         /// Clean up
         /// </summary>
-        private unsafe void GigECameraDemoDlg_FormClosed(object sender, FormClosedEventArgs e)
+        private unsafe void GigECameraDemoDlg_FormClosed(object sender, FormClosingEventArgs e)
         {
             AddLOGMessage("Application done", true);
             DestroyObjects();
@@ -1692,7 +1692,7 @@ namespace xView3D_Interface
                 file.Delete();
             }
 
-            if (System.IO.Directory.Exists(m_FolderGCalib + "\\Slices"))
+            if (System.IO.Directory.Exists(m_FolderImages + "\\Slices"))
             {
                 System.IO.DirectoryInfo di1 = new System.IO.DirectoryInfo(m_FolderImages + "\\Slices");
                 foreach (System.IO.FileInfo file in di1.GetFiles())
@@ -3204,7 +3204,7 @@ private void panel_Commands_DoubleClick(object sender, EventArgs e)
             this.Name = "xView3DDlg";
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "xView 3D";
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.GigECameraDemoDlg_FormClosed);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.GigECameraDemoDlg_FormClosed);
             this.Load += new System.EventHandler(this.GigECameraDemoDlg_Load);
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.GigECameraDemoDlg_Paint);
             this.toolStrip_main.ResumeLayout(false);

@@ -1,0 +1,27 @@
+using Xunit;
+
+public class StartupTests
+{
+    [Fact]
+    public void Startup_connects_the_camera_of_mode_0()
+    {
+        using (Interface app = new Interface())
+        {
+            Assert.Equal("SN: " + Interface.SerialNumber, app.Text("labelSensorSN"));
+            Assert.Equal(Interface.SerialNumber.ToString(), Interface.Registry("SensorSN"));
+            Assert.Equal("0", Interface.Registry("GrabStatus"));
+            Assert.Contains("Application start", Interface.Log());
+            Assert.Contains("3DModeF.ccf", Interface.Log());
+        }
+    }
+
+    [Fact]
+    public void Startup_without_the_configuration_sets_GrabStatus_1_and_exits()
+    {
+        using (Interface app = new Interface(withCamera: false))
+        {
+            Interface.WaitFor(() => app.Ended);
+            Assert.Equal("1", Interface.Registry("GrabStatus"));
+        }
+    }
+}
