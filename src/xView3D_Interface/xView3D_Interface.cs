@@ -1765,6 +1765,9 @@ namespace xView3D_Interface
             {
                 m_sSensorSerialNumber = this.GetDeviceID();
                 this.labelSensorSN.Text = "SN: " + m_sSensorSerialNumber.ToString();
+
+                m_ExpectedFrames = GetDefFrameCount(0);
+                PrepareBuffers(m_ExpectedFrames);
             }
 
             PanelImage.Visible = false;
