@@ -458,6 +458,9 @@ namespace xView3D_Interface
                 // check for maximum number reached
                 if (m_AcquiredFrames >= (m_ExpectedFrames + 1))
                 {
+                    // this frame is not stored
+                    m_AcquiredFrames = m_ExpectedFrames;
+                    m_LastAcquiredFrame = m_AcquiredFrames;
                     AddLOGMessage("Acquisition completed");
                     AddLOGMessage("Frame acquired: " + m_AcquiredFrames.ToString());
                     FreezeGrab();
