@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -82,11 +83,23 @@ public sealed class Interface : IDisposable
 
     public void Click(string button) => On(() => Control<Button>(button).PerformClick());
 
-    public unsafe ushort Pixel(int frame, int x, int y)
+    // The form's frame store (reflection on pointer fields is not reliable under Mono)
+    private static readonly Func<xView3DDlg, IntPtr> s_FrameStore = FrameStoreReader();
+
+    private static Func<xView3DDlg, IntPtr> FrameStoreReader()
     {
-        ushort* block = (ushort*)Pointer.Unbox(Field("MemoryFullBlock"));
-        return block[(frame * Height + y) * Width + x];
+        DynamicMethod method = new DynamicMethod("FrameStore", typeof(IntPtr), new[] { typeof(xView3DDlg) }, typeof(xView3DDlg), true);
+        ILGenerator il = method.GetILGenerator();
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldfld, typeof(xView3DDlg).GetField("MemoryFullBlock", BindingFlags.NonPublic | BindingFlags.Instance));
+        il.Emit(OpCodes.Conv_I);
+        il.Emit(OpCodes.Ret);
+        return (Func<xView3DDlg, IntPtr>)method.CreateDelegate(typeof(Func<xView3DDlg, IntPtr>));
     }
+
+    public unsafe ushort* FrameStore => (ushort*)s_FrameStore(Form);
+
+    public unsafe ushort Pixel(int frame, int x, int y) => FrameStore[(frame * Height + y) * Width + x];
 
     public static void WaitFor(Func<bool> condition, int milliseconds = 15000, string what = null)
     {
@@ -116,6 +129,21 @@ public sealed class Interface : IDisposable
             box.Close();
             return text;
         });
+    }
+
+    // Grabs until the reference grey level is set: the exposure must come after it
+    public void Grab(Action start)
+    {
+        start();
+        WaitFor(() => Text("labelRefAve") == "Ref: " + Dark, what: "the reference grey level");
+    }
+
+    // A cycle of the test pattern, once the reference is set, until the panel turns back from red
+    public void Expose(Action start, Action pattern)
+    {
+        Grab(start);
+        pattern();
+        WaitFor(() => On(() => Control<Panel>("PanelXRay").BackColor) == System.Drawing.Color.Red, what: "X-ray");
     }
 
     public static string Registry(string name)
