@@ -2029,6 +2029,7 @@ private unsafe void Dalsa_GainCalibrationExecute()
     this.label_Status.Text = "";
 
     m_bGainCalibInProgress = false;
+    m_GainCalibExecuted = true;
     this.Cursor = Cursors.Default;
 }
 
