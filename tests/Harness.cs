@@ -122,7 +122,7 @@ public sealed class Interface : IDisposable
     // Text of the message box that the UI thread shows; closes it
     public string CloseMessageBox()
     {
-        Form box = Dialog(f => f.GetType().Name == "MessageBoxForm");
+        Form box = Dialog(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
         return On(() =>
         {
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
