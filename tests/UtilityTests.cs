@@ -22,7 +22,7 @@ public class UtilityTests
         Put(26, format);
         foreach (var (x, y) in defects)
             data[32 + (y * mapWidth + x) / 8] |= (byte)(0x80 >> ((y * mapWidth + x) % 8));
-        string path = Path.GetTempFileName() + ".dat2";
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat2");
         File.WriteAllBytes(path, data);
         return path;
     }
@@ -32,8 +32,15 @@ public class UtilityTests
     {
         image = Enumerable.Range(0, Size * Size).Select(i => (ushort)(i / Size * 100)).ToArray();
         image[4 * Size + 3] = 9999;
-        fixed (ushort* block = image)
-            return new DefectCorrection().LoadFileAndApplyCorrection(map, block, 1, Size * Size * 2, true, Size, 0);
+        try
+        {
+            fixed (ushort* block = image)
+                return new DefectCorrection().LoadFileAndApplyCorrection(map, block, 1, Size * Size * 2, true, Size, 0);
+        }
+        finally
+        {
+            File.Delete(map);
+        }
     }
 
     [Fact]
@@ -73,6 +80,7 @@ public class UtilityTests
                 Assert.Equal(0, new DefectCorrection().LoadFileAndApplyCorrection(map, block, 1, Size * Size * 2, false, Size, 8));
             Assert.Equal(400, image[4 * Size + 3]);
         }
+        File.Delete(map);
     }
 
     [Fact]
