@@ -12,6 +12,15 @@ public class ClientTests
     const int Grabbing = 1, NotGrabbing = 2, SettingMode = 4, Is3D = 16, ExternalTrigger = 32, XRay = 512;
     const int FrameBytes = Interface.Width * Interface.Height * 2;
 
+    // A cycle of 10 frames of the test pattern, commanded by the client
+    static void CountedCycle(Interface app)
+    {
+        app.Connect();
+        app.Post(1417, 10, 0);
+        app.Expose(() => app.Post(1307), () => app.Post(1310, 1));
+        app.Expect(1204);
+    }
+
     [Fact]
     public void Connect_brings_the_serial_then_status_and_temperature_until_disconnect()
     {
@@ -183,10 +192,7 @@ public class ClientTests
     {
         using (Interface app = new Interface())
         {
-            app.Connect();
-            app.Post(1417, 10, 0);
-            app.Expose(() => app.Post(1307), () => app.Post(1310, 1));
-            app.Expect(1204);
+            CountedCycle(app);
             app.Post(1357);
             app.Post(1359);
             Interface.WaitFor(() => Interface.Log().Contains("SaveBufferToDisk - Save Done") && Interface.Log().Contains("SaveSingleFilesToDisk - Done"));
@@ -203,10 +209,7 @@ public class ClientTests
         File.Delete(Interface.Folder + "Sensor/PixelMap_41023.dat");
         using (Interface app = new Interface())
         {
-            app.Connect();
-            app.Post(1417, 10, 0);
-            app.Expose(() => app.Post(1307), () => app.Post(1310, 1));
-            app.Expect(1204);
+            CountedCycle(app);
             app.Post(1358);
             Interface.WaitFor(() => Interface.Log().Contains("Cannot apply 3D calibration: -17"));
 
@@ -225,10 +228,7 @@ public class ClientTests
         {
             using (Interface app = new Interface())
             {
-                app.Connect();
-                app.Post(1417, 10, 0);
-                app.Expose(() => app.Post(1307), () => app.Post(1310, 1));
-                app.Expect(1204);
+                CountedCycle(app);
                 Assert.Equal(Color.Red, app.On(() => app.Control<Panel>("paneldefects").BackColor));
                 unsafe
                 {
