@@ -138,7 +138,7 @@ public sealed class Interface : IDisposable
         WaitFor(() => Text("labelRefAve") == "Ref: " + Dark, what: "the reference grey level");
     }
 
-    // A cycle of the test pattern, once the reference is set, until the panel turns back from red
+    // Starts the test pattern once the reference is set, and waits until X-ray is detected (panel red)
     public void Expose(Action start, Action pattern)
     {
         Grab(start);
