@@ -443,8 +443,7 @@ namespace Utility.DefectCorrection
                 for (int Vec = 0; Vec < 5; Vec++)
                 {
                     // The qualifier depends only on the direction's count, so the inner loop
-                    // repeats the same assignment. A count of 0 leaves -1. Three and four vectors
-                    // share the value 16.
+                    // repeats the same assignment. A count of 0 leaves -1.
                     switch (nNumDefects[Dir])
                     {
                         case 1:
@@ -468,7 +467,7 @@ namespace Utility.DefectCorrection
                         case 4:
                             {
                                 // four vectors
-                                this.nErrorQualifier[Dir] = 16;
+                                this.nErrorQualifier[Dir] = 24;
                                 break;
                             }
                         case 5:
