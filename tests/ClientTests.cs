@@ -223,7 +223,7 @@ public class ClientTests
     [Fact]
     public void Defect_correction_replaces_the_mapped_pixels_and_turns_the_panel_green()
     {
-        File.WriteAllLines(Interface.Folder + "Sensor/PixelMap_41023.dat", Defects.Map((50, 40)));
+        File.WriteAllLines(Interface.Folder + "Sensor/PixelMap_41023.dat", Defects.Map(Interface.Width, Interface.Height, (50, 40)));
         try
         {
             using (Interface app = new Interface())
@@ -280,13 +280,13 @@ public class ClientTests
 
 public static class Defects
 {
-    // A defect map in the text format that DefectCorrection reads: fixed columns
-    public static string[] Map(params (int X, int Y)[] defects)
+    // A defect map in the text format that DefectCorrection reads: fixed columns, Line_Count before Sensor_Pixel_Width
+    public static string[] Map(int width, int height, params (int X, int Y)[] defects)
     {
         string[] header =
         {
             "File_Serial,   ", "Camera_Serial, 41023", "", "",
-            "".PadRight(27) + Interface.Width, "".PadRight(27) + Interface.Height,
+            "".PadRight(27) + height, "".PadRight(27) + width,
             "", "Laser_File,", "Blemish_File,", "Blemish_Type,Radiant", "", "row_Col_List_Start,"
         };
         return header.Concat(defects.Select(d => "0000001 " + d.X.ToString().PadLeft(10) + d.Y)).ToArray();

@@ -291,12 +291,12 @@ namespace Utility.DefectCorrection
                         strLine = f.ReadLine();             //
                         strLine = f.ReadLine();             // Line_Count,1024
 
-                        // The value at offset 27 of the fifth line is taken as width and the next
-                        // line's as height. Their order must match the file layout.
-                        w = Convert.ToInt32(strLine.Substring(27));
+                        // The value at offset 27 of the fifth line is the height and the next
+                        // line's the width.
+                        h = Convert.ToInt32(strLine.Substring(27));
                         strLine = f.ReadLine();             // Sensor_Pixel_Width,3500
 
-                        h = Convert.ToInt32(strLine.Substring(27));
+                        w = Convert.ToInt32(strLine.Substring(27));
                         strLine = f.ReadLine();             // 
                         strLine = f.ReadLine();             // Laser_File,
                         strLine = f.ReadLine();             // Blemish_File,
