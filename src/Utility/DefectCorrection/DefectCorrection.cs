@@ -118,9 +118,9 @@ namespace Utility.DefectCorrection
             {
                 return false;
             }
-            // Only header version 0 and file format 1 are accepted, even though the header is
-            // parsed from the layout described above.
-            if (this.HeaderVersion != 0)
+            // Only header version 2 on, which holds the fields read above, and file format 1 are
+            // accepted.
+            if (this.HeaderVersion < 2)
             {
                 return false;
             }
