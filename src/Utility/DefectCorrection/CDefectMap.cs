@@ -272,11 +272,8 @@ namespace Utility.DefectCorrection
                         int ord = 0;
                         foreach (var item in ordList)
                         {
-                            // Ranks start at 0 for the smallest delta. An item is 0 only when the
-                            // vertical delta is zero, and then the vertical rank keeps its earlier
-                            // value.
-                            if (item > 0)
-                                wDefectVector[i].nDeltaQualifier[item % 10] = ord++;
+                            // Ranks start at 0 for the smallest delta; every direction gets one.
+                            wDefectVector[i].nDeltaQualifier[item % 10] = ord++;
                         }
 
                         int index = 0;
