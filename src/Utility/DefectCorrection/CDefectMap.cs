@@ -31,8 +31,7 @@ namespace Utility.DefectCorrection
         {
             for (int i = 0; i < numDefects; i++)
             {
-                // All vectors are allocated before the scan because the scan below writes into the
-                // neighbour's entry j, which may come later in the list.
+                // Dropped defects get a vector too, since FillDeltaQualifier walks the whole list.
                 wDefectVector[i] = new SDefectVectors();
             }
             ///////////////////////////////////////////////////////////
@@ -65,22 +64,22 @@ namespace Utility.DefectCorrection
                     if ((nDefectPix[i, 1] - 2 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 2))
-                        wDefectVector[j].nVectorMap[0, 0] = true;
+                        wDefectVector[i].nVectorMap[0, 0] = true;
                     // Map -1 Vertical
                     if ((nDefectPix[i, 1] - 1 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 1))
-                        wDefectVector[j].nVectorMap[1, 0] = true;
+                        wDefectVector[i].nVectorMap[1, 0] = true;
                     // Map +1 Vertical
                     if ((nDefectPix[i, 1] + 1 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 1))
-                        wDefectVector[j].nVectorMap[3, 0] = true;
+                        wDefectVector[i].nVectorMap[3, 0] = true;
                     // Map +2 Vertical
                     if ((nDefectPix[i, 1] + 2 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 2))
-                        wDefectVector[j].nVectorMap[4, 0] = true;
+                        wDefectVector[i].nVectorMap[4, 0] = true;
 
                     // 45 degree Vectors
                     // Map -2 x +2 Diagonal
@@ -88,47 +87,47 @@ namespace Utility.DefectCorrection
                          (nDefectPix[i, 1] - 2 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 2))
-                        wDefectVector[j].nVectorMap[0, 1] = true;
+                        wDefectVector[i].nVectorMap[0, 1] = true;
                     // Map -1 x +1 Diagonal
                     if ((nDefectPix[i, 0] + 1 < imgWidth) &&
                          (nDefectPix[i, 1] - 1 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 1))
-                        wDefectVector[j].nVectorMap[1, 1] = true;
+                        wDefectVector[i].nVectorMap[1, 1] = true;
                     // Map +1 x -1 Diagonal
                     if ((nDefectPix[i, 0] - 1 >= 0) &&
                          (nDefectPix[i, 1] + 1 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 1))
-                        wDefectVector[j].nVectorMap[3, 1] = true;
+                        wDefectVector[i].nVectorMap[3, 1] = true;
                     // Map +2 x -2 Diagonal
                     if ((nDefectPix[i, 0] - 2 >= 0) &&
                          (nDefectPix[i, 1] + 2 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 2))
-                        wDefectVector[j].nVectorMap[4, 1] = true;
+                        wDefectVector[i].nVectorMap[4, 1] = true;
 
                     // Horizontal Vectors
                     // Map -2 Horizontal
                     if ((nDefectPix[i, 0] - 2 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1]))
-                        wDefectVector[j].nVectorMap[0, 2] = true;
+                        wDefectVector[i].nVectorMap[0, 2] = true;
                     // Map -1 Horizontal
                     if ((nDefectPix[i, 0] - 1 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1]))
-                        wDefectVector[j].nVectorMap[1, 2] = true;
+                        wDefectVector[i].nVectorMap[1, 2] = true;
                     // Map +1 Horizontal
                     if ((nDefectPix[i, 0] + 1 < imgWidth) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1]))
-                        wDefectVector[j].nVectorMap[3, 2] = true;
+                        wDefectVector[i].nVectorMap[3, 2] = true;
                     // Map +2 Horizontal
                     if ((nDefectPix[i, 0] + 2 < imgWidth) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1]))
-                        wDefectVector[j].nVectorMap[4, 2] = true;
+                        wDefectVector[i].nVectorMap[4, 2] = true;
 
 
                     // 135 degree Vectors
@@ -137,25 +136,25 @@ namespace Utility.DefectCorrection
                          (nDefectPix[i, 1] - 2 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 2))
-                        wDefectVector[j].nVectorMap[0, 3] = true;
+                        wDefectVector[i].nVectorMap[0, 3] = true;
                     // Map -1 x -1 Diagonal
                     if ((nDefectPix[i, 0] - 1 >= 0) &&
                          (nDefectPix[i, 1] - 1 >= 0) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] - 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] - 1))
-                        wDefectVector[j].nVectorMap[1, 3] = true;
+                        wDefectVector[i].nVectorMap[1, 3] = true;
                     // Map +1 x +1 Diagonal
                     if ((nDefectPix[i, 0] + 1 < imgWidth) &&
                          (nDefectPix[i, 1] + 1 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 1 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 1))
-                        wDefectVector[j].nVectorMap[3, 3] = true;
+                        wDefectVector[i].nVectorMap[3, 3] = true;
                     // Map +2 x +2 Diagonal
                     if ((nDefectPix[i, 0] + 2 < imgWidth) &&
                          (nDefectPix[i, 1] + 2 < imgHeight) &&
                          (nDefectPix[j, 0] == nDefectPix[i, 0] + 2 &&
                           nDefectPix[j, 1] == nDefectPix[i, 1] + 2))
-                        wDefectVector[j].nVectorMap[4, 3] = true;
+                        wDefectVector[i].nVectorMap[4, 3] = true;
                 }
 
                 wDefectVector[i].FillNumDefects();
