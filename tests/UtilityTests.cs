@@ -10,7 +10,7 @@ public class UtilityTests
     const int Size = 8;
 
     // A binary defect map: 32-byte header (big-endian fields), then one bit a pixel, MSB first
-    static string BinaryMap(int width, int height, FileType type, int version = 0, int format = 1, int extraBytes = 0, params (int X, int Y)[] defects)
+    static string BinaryMap(int width, int height, FileType type, int version = 2, int format = 1, int extraBytes = 0, params (int X, int Y)[] defects)
     {
         int mapWidth = type == FileType.Bin2X2Hfw ? width / 2 : width, mapHeight = type == FileType.Bin2X2Hfw ? height / 2 : height;
         byte[] data = new byte[32 + (mapWidth * mapHeight + 7) / 8 + extraBytes];
@@ -27,15 +27,25 @@ public class UtilityTests
         return path;
     }
 
-    // Rows of 100 a row with a hot pixel at (3, 4); returns the pixel after correction
-    static unsafe int Correct(string map, out ushort[] image)
+    static string TextMap(int width, int height, params (int X, int Y)[] defects)
     {
-        image = Enumerable.Range(0, Size * Size).Select(i => (ushort)(i / Size * 100)).ToArray();
-        image[4 * Size + 3] = 9999;
+        string path = Path.GetTempFileName();
+        File.WriteAllLines(path, Defects.Map(width, height, defects));
+        return path;
+    }
+
+    static ushort[] Frame(int width, int height, Func<int, int, int> value)
+    {
+        return Enumerable.Range(0, width * height).Select(i => (ushort)value(i % width, i / width)).ToArray();
+    }
+
+    // Applies the map to the frames, stored one after another, as the program does; removes the map
+    static unsafe int Correct(string map, ushort[] frames, int width, int height, int startLine = 0)
+    {
         try
         {
-            fixed (ushort* block = image)
-                return new DefectCorrection().LoadFileAndApplyCorrection(map, block, 1, Size * Size * 2, true, Size, 0);
+            fixed (ushort* block = frames)
+                return new DefectCorrection().LoadFileAndApplyCorrection(map, block, frames.Length / (width * height), width * height * 2, true, height, startLine);
         }
         finally
         {
@@ -44,43 +54,92 @@ public class UtilityTests
     }
 
     [Fact]
-    public void A_binary_map_replaces_its_defects_from_the_smoothest_direction()
+    public void The_text_list_and_the_binary_maps_give_the_same_correction()
     {
-        Assert.Equal(0, Correct(BinaryMap(Size, Size, FileType.FullResHfw, defects: (3, 4)), out ushort[] image));
-        Assert.Equal(400, image[4 * Size + 3]);
-
+        // rows of 100 a row; (3, 4) and (5, 1) are different bits of their bytes
+        (int, int)[] defects = { (3, 4), (5, 1) };
+        ushort[] Hot() { ushort[] frame = Frame(Size, Size, (x, y) => 100 * y); frame[4 * Size + 3] = frame[Size + 5] = 9999; return frame; }
+        ushort[] text = Hot(), full = Hot(), binned = Hot();
+        Assert.Equal(0, Correct(TextMap(Size, Size, defects), text, Size, Size));
+        Assert.Equal(0, Correct(BinaryMap(Size, Size, FileType.FullResHfw, defects: defects), full, Size, Size));
         // binned maps give full-sensor sizes in the header
-        Assert.Equal(0, Correct(BinaryMap(2 * Size, 2 * Size, FileType.Bin2X2Hfw, defects: (3, 4)), out image));
-        Assert.Equal(400, image[4 * Size + 3]);
+        Assert.Equal(0, Correct(BinaryMap(2 * Size, 2 * Size, FileType.Bin2X2Hfw, defects: defects), binned, Size, Size));
+        Assert.Equal(400, text[4 * Size + 3]);
+        Assert.Equal(100, text[Size + 5]);
+        Assert.Equal(text, full);
+        Assert.Equal(text, binned);
     }
 
     [Fact]
-    public void A_binary_map_with_a_bad_header_or_size_is_not_loaded()
+    public void The_text_list_gives_the_height_before_the_width()
     {
-        Assert.Equal(-10, Correct(BinaryMap(Size, Size, (FileType)99, defects: (3, 4)), out ushort[] image));
-        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, version: 1, defects: (3, 4)), out image));
-        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, format: 2, defects: (3, 4)), out image));
-        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, extraBytes: 1, defects: (3, 4)), out image));
-        Assert.Equal(9999, image[4 * Size + 3]);
-        Assert.Equal(-17, Correct("/nonexistent.dat", out image));
+        ushort[] frame = Frame(Size, 6, (x, y) => 100 * y);
+        frame[2 * Size + 5] = 9999;
+        Assert.Equal(0, Correct(TextMap(Size, 6, (5, 2)), frame, Size, 6));
+        Assert.Equal(200, frame[2 * Size + 5]);
     }
 
     [Fact]
-    public void A_text_map_is_cropped_to_the_lines_acquired()
+    public void Adjacent_defects_are_each_replaced_from_beyond_the_other()
     {
-        // defects at rows 4 and 12 of a 16-row sensor; the image holds rows 8 to 15
-        string map = Path.GetTempFileName();
-        File.WriteAllLines(map, new[] { "File_Serial,   ", "Camera_Serial, 1", "", "", "".PadRight(27) + Size, "".PadRight(27) + 2 * Size, "", "", "", "", "", "" }
-            .Concat(new[] { "0000001          3" + 4, "0000002          3" + 12 }));
-        unsafe
-        {
-            ushort[] image = Enumerable.Range(0, Size * Size).Select(i => (ushort)(i / Size * 100)).ToArray();
-            image[4 * Size + 3] = 9999;
-            fixed (ushort* block = image)
-                Assert.Equal(0, new DefectCorrection().LoadFileAndApplyCorrection(map, block, 1, Size * Size * 2, false, Size, 8));
-            Assert.Equal(400, image[4 * Size + 3]);
-        }
-        File.Delete(map);
+        // on row 1 only the horizontal direction has two pixels on each side
+        ushort[] frame = Frame(Size, Size, (x, y) => 100);
+        frame[Size + 3] = frame[Size + 4] = 9999;
+        Assert.Equal(0, Correct(BinaryMap(Size, Size, FileType.FullResHfw, defects: new[] { (3, 1), (4, 1) }), frame, Size, Size));
+        Assert.Equal(100, frame[Size + 3]);
+        Assert.Equal(100, frame[Size + 4]);
+    }
+
+    [Fact]
+    public void Each_frame_is_corrected_along_its_own_smoothest_direction()
+    {
+        // the first frame is smooth along its rows, the second along its columns
+        ushort[] frames = Frame(Size, Size, (x, y) => 100 * y).Concat(Frame(Size, Size, (x, y) => 100 * x)).ToArray();
+        frames[3 * Size + 3] = frames[Size * Size + 3 * Size + 3] = 9999;
+        Assert.Equal(0, Correct(TextMap(Size, Size, (3, 3)), frames, Size, Size));
+        Assert.Equal(300, frames[3 * Size + 3]);
+        Assert.Equal(300, frames[Size * Size + 3 * Size + 3]);
+    }
+
+    [Fact]
+    public void A_direction_with_more_defects_loses_to_one_with_fewer()
+    {
+        // a 3 x 3 cluster around (3, 3) and one more defect below it: 4 defects on the vertical,
+        // 3 on each other direction. Each direction's pixels hold their own value: vertical 1000,
+        // 45 degree 2000, horizontal 3000, 135 degree 4000.
+        ushort[] frame = Frame(Size, Size, (x, y) => x == 3 ? 1000 : y == 3 ? 3000 : x + y == 6 ? 2000 : x == y ? 4000 : 0);
+        frame[3 * Size + 3] = 9999;
+        var cluster = new[] { (3, 3) }.Concat(from y in new[] { 2, 3, 4 } from x in new[] { 2, 3, 4 } where (x, y) != (3, 3) select (x, y)).Append((3, 5));
+        Assert.Equal(0, Correct(TextMap(Size, Size, cluster.ToArray()), frame, Size, Size));
+        Assert.Equal(2000, frame[3 * Size + 3]);
+    }
+
+    [Fact]
+    public void A_map_that_is_missing_fails_its_checks_or_is_too_long_is_not_applied()
+    {
+        ushort[] frame = Frame(Size, Size, (x, y) => 100 * y);
+        frame[4 * Size + 3] = 9999;
+        Assert.Equal(-17, Correct("/nonexistent.dat", frame, Size, Size));
+        Assert.Equal(-10, Correct(BinaryMap(Size, Size, (FileType)99, defects: (3, 4)), frame, Size, Size));
+        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, version: 1, defects: (3, 4)), frame, Size, Size));
+        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, format: 2, defects: (3, 4)), frame, Size, Size));
+        Assert.Equal(-10, Correct(BinaryMap(Size, Size, FileType.FullResHfw, extraBytes: 1, defects: (3, 4)), frame, Size, Size));
+        // 32000 entries, the capacity of the list
+        Assert.Equal(-11, Correct(TextMap(Size, Size, Enumerable.Repeat((3, 4), 32000).ToArray()), frame, Size, Size));
+        Assert.Equal(9999, frame[4 * Size + 3]);
+    }
+
+    [Fact]
+    public void A_cropped_frame_keeps_the_defects_of_its_rows_shifted_up()
+    {
+        // the frame holds rows 8 to 15 of a 16-row sensor: the defect on row 12 is on the frame's
+        // row 4; the one on row 2 is outside, and the bright pixel on the frame's row 2 is no defect
+        ushort[] frame = Frame(Size, Size, (x, y) => 100 * y);
+        frame[4 * Size + 3] = 9999;
+        frame[2 * Size + 5] = 5000;
+        Assert.Equal(0, Correct(TextMap(Size, 2 * Size, (5, 2), (3, 12)), frame, Size, Size, startLine: 8));
+        Assert.Equal(400, frame[4 * Size + 3]);
+        Assert.Equal(5000, frame[2 * Size + 5]);
     }
 
     [Fact]
