@@ -28,8 +28,7 @@ public sealed class Interface : IDisposable
 
     public Interface(bool withCamera = true)
     {
-        foreach (string folder in new[] { "Images/Frames", "Images/Buffer", "Sensor" })
-            Directory.CreateDirectory(Folder + folder);
+        Directory.CreateDirectory(Folder + "Sensor");
         foreach (string ccf in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sensor")))
             File.Copy(ccf, Folder + "Sensor/" + Path.GetFileName(ccf), true);
         if (!withCamera)

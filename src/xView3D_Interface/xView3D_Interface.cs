@@ -1689,6 +1689,18 @@ namespace xView3D_Interface
                 System.IO.Directory.CreateDirectory(m_Folder3DRecostructionImages);
             }
 
+            if (!System.IO.Directory.Exists(m_FolderImages))
+            {
+                // create the directory
+                System.IO.Directory.CreateDirectory(m_FolderImages);
+            }
+
+            if (!System.IO.Directory.Exists(m_FolderBuffer))
+            {
+                // create the directory
+                System.IO.Directory.CreateDirectory(m_FolderBuffer);
+            }
+
             System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(m_FolderImages);
             foreach (System.IO.FileInfo file in di.GetFiles())
             {
