@@ -280,15 +280,16 @@ public class ClientTests
 
 public static class Defects
 {
-    // A defect map in the text format that DefectCorrection reads: fixed columns, Line_Count before Sensor_Pixel_Width
+    // A defect map in the text format that DefectCorrection reads: Line_Count before Sensor_Pixel_Width,
+    // then one record a defect: name, column, row, sensor column, sensor row
     public static string[] Map(int width, int height, params (int X, int Y)[] defects)
     {
         string[] header =
         {
             "File_Serial,   ", "Camera_Serial, 41023", "", "",
-            "".PadRight(27) + height, "".PadRight(27) + width,
+            "Line_Count,".PadRight(27) + height, "Sensor_Pixel_Width,".PadRight(27) + width,
             "", "Laser_File,", "Blemish_File,", "Blemish_Type,Radiant", "", "row_Col_List_Start,"
         };
-        return header.Concat(defects.Select(d => "0000001 " + d.X.ToString().PadLeft(10) + d.Y)).ToArray();
+        return header.Concat(defects.Select(d => $"2500001,{d.X:000000},{d.Y:000000},{d.X:000000},{d.Y:000000}")).ToArray();
     }
 }

@@ -315,12 +315,13 @@ namespace Utility.DefectCorrection
                         while (f.Peek() >= 0)
                         {
                             strLine = f.ReadLine();
-                            // Each record is fixed width: a 7-character name, then the column at
-                            // offset 8 (10 characters), then the row from offset 18 to end of
-                            // line. The name value is parsed only as a format check.
+                            // Each record holds five comma-separated fields: a 7-character name,
+                            // the column, the row, the sensor column and the sensor row. The name
+                            // value is parsed only as a format check.
+                            string[] strFields = strLine.Split(',');
                             numPixelsFound = Convert.ToInt32(strLine.Substring(0, 7));     // rad_NNN
-                            this.wDefectMap.nDefectPix[nDefectsFound, 0] = Convert.ToInt32(strLine.Substring(8, 10));         // Col
-                            this.wDefectMap.nDefectPix[nDefectsFound, 1] = Convert.ToInt32(strLine.Substring(18));    // Row
+                            this.wDefectMap.nDefectPix[nDefectsFound, 0] = Convert.ToInt32(strFields[1]);         // Col
+                            this.wDefectMap.nDefectPix[nDefectsFound, 1] = Convert.ToInt32(strFields[2]);    // Row
                             nDefectsFound++;
                             // The list stops at MAXNUMBERDEFECTS - 1 entries with -11. A full
                             // buffer counts as an overfull file, not a partial load.
