@@ -102,6 +102,17 @@ public class UtilityTests
     }
 
     [Fact]
+    public void The_estimate_follows_the_slope_of_each_side()
+    {
+        // in column 1 only the vertical direction has two pixels on each side: rows 1 and 2
+        // rise towards the defect on row 3, rows 4 and 5 fall towards it
+        ushort[] frame = Frame(Size, Size, (x, y) => 100 * y);
+        frame[3 * Size + 1] = 9999;
+        Assert.Equal(0, Correct(TextMap(Size, Size, (1, 3)), frame, Size, Size));
+        Assert.Equal(300, frame[3 * Size + 1]);
+    }
+
+    [Fact]
     public void A_direction_with_more_defects_loses_to_one_with_fewer()
     {
         // a 3 x 3 cluster around (3, 3) and one more defect below it: 4 defects on the vertical,

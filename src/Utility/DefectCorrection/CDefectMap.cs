@@ -248,9 +248,10 @@ namespace Utility.DefectCorrection
                                     // Each side is extrapolated from its near and far pixel.
                                     // Example: far 100 and near 120 give 120 + 20/2 = 130; far 110
                                     // and near 116 give 116 + 3 = 119. Delta is then 11 and
-                                    // gradient (130 + 119) / 2 = 124, with integer division.
-                                    nDefectSouth = nDefectNorth + Math.Abs(nDefectNorth - nNorth) / 2; // current +1
-                                    nSouth = nDefectEast + Math.Abs(nDefectEast - nEast) / 2;  // current +2
+                                    // gradient (130 + 119) / 2 = 124, with integer division. A
+                                    // falling side falls on: far 120 and near 100 give 100 - 10 = 90.
+                                    nDefectSouth = nDefectNorth + (nDefectNorth - nNorth) / 2; // current +1
+                                    nSouth = nDefectEast + (nDefectEast - nEast) / 2;  // current +2
 
                                     wDefectVector[i].nDelta[j] = Math.Abs(nDefectSouth - nSouth);
                                     wDefectVector[i].nGradient[j] = (nDefectSouth + nSouth) / 2;
