@@ -102,14 +102,16 @@ public class UtilityTests
     }
 
     [Fact]
-    public void The_estimate_follows_the_slope_of_each_side()
+    public void The_estimate_follows_the_slope_of_each_side_within_16_bits()
     {
-        // in column 1 only the vertical direction has two pixels on each side: rows 1 and 2
-        // rise towards the defect on row 3, rows 4 and 5 fall towards it
-        ushort[] frame = Frame(Size, Size, (x, y) => 100 * y);
-        frame[3 * Size + 1] = 9999;
-        Assert.Equal(0, Correct(TextMap(Size, Size, (1, 3)), frame, Size, Size));
-        Assert.Equal(300, frame[3 * Size + 1]);
+        // in column 1 only the vertical direction has two pixels on each side. In the first frame
+        // rows 1 and 2 rise towards the defect on row 3, rows 4 and 5 fall towards it; in the
+        // second both sides rise towards it, to 67500
+        ushort[] frames = Frame(Size, Size, (x, y) => 100 * y).Concat(Frame(Size, Size, (x, y) => Math.Abs(y - 3) == 1 ? 65000 : 60000)).ToArray();
+        frames[3 * Size + 1] = frames[Size * Size + 3 * Size + 1] = 9999;
+        Assert.Equal(0, Correct(TextMap(Size, Size, (1, 3)), frames, Size, Size));
+        Assert.Equal(300, frames[3 * Size + 1]);
+        Assert.Equal(ushort.MaxValue, frames[Size * Size + 3 * Size + 1]);
     }
 
     [Fact]

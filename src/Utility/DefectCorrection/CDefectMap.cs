@@ -254,7 +254,8 @@ namespace Utility.DefectCorrection
                                     nSouth = nDefectEast + (nDefectEast - nEast) / 2;  // current +2
 
                                     wDefectVector[i].nDelta[j] = Math.Abs(nDefectSouth - nSouth);
-                                    wDefectVector[i].nGradient[j] = (nDefectSouth + nSouth) / 2;
+                                    // kept within the range of a 16-bit pixel
+                                    wDefectVector[i].nGradient[j] = Math.Max(0, Math.Min((nDefectSouth + nSouth) / 2, ushort.MaxValue));
                                 }
                             }
                         } // End direction loop
