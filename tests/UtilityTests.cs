@@ -61,7 +61,10 @@ public class UtilityTests
         ushort[] Hot() { ushort[] frame = Frame(Size, Size, (x, y) => 100 * y); frame[4 * Size + 3] = frame[Size + 5] = 9999; return frame; }
         ushort[] text = Hot(), full = Hot(), binned = Hot();
         Assert.Equal(0, Correct(TextMap(Size, Size, defects), text, Size, Size));
-        Assert.Equal(0, Correct(BinaryMap(Size, Size, FileType.FullResHfw, defects: defects), full, Size, Size));
+        // another program holds the binary map open and lets others only read it
+        string binary = BinaryMap(Size, Size, FileType.FullResHfw, defects: defects);
+        using (new FileStream(binary, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.Equal(0, Correct(binary, full, Size, Size));
         // binned maps give full-sensor sizes in the header
         Assert.Equal(0, Correct(BinaryMap(2 * Size, 2 * Size, FileType.Bin2X2Hfw, defects: defects), binned, Size, Size));
         Assert.Equal(400, text[4 * Size + 3]);

@@ -97,7 +97,7 @@ namespace Utility.DefectCorrection
         public bool Read(string filename)
         {
             // Fill data
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 this.Data = new byte[fs.Length];
                 // Returns false without reading when the map has no pixels set, and sets none
