@@ -267,7 +267,12 @@ namespace Utility.DefectCorrection
                             w = defectMap.MapWidth;
                             h = defectMap.MapHeight;
                             int numPixelsSet;
-                            defectMap.GetPixels(this.wDefectMap.nDefectPix, out numPixelsSet);
+                            if (!defectMap.GetPixels(this.wDefectMap.nDefectPix, out numPixelsSet))
+                            {
+                                // too many defects in file
+                                bDefectMapFileLoaded = false;
+                                nRetVal = -11;
+                            }
                             this.wDefectMap.numDefects = numPixelsSet;
                         }
                     }
