@@ -279,7 +279,7 @@ namespace Utility.DefectCorrection
                     else
                     {
                         // Load defect map file
-                        StreamReader f = new StreamReader(strDefectFile);
+                        using StreamReader f = new StreamReader(strDefectFile);
                         strLine = f.ReadLine();             // File-Serial, normaly blank (3500015)
                         // The text format relies on fixed column offsets. A header line shorter
                         // than its offset makes Substring throw ArgumentOutOfRangeException. That
