@@ -2025,7 +2025,7 @@ private unsafe void Dalsa_GainCalibrationExecute()
                 else
                     usVal = 0;
                 usVal = usVal * this.m_GainMultiplyVal;
-                us = (ushort)usVal;
+                us = (ushort)Math.Min(usVal, 16383F);
 
                 if (us < 0)
                     us = 0;
@@ -2096,7 +2096,7 @@ private unsafe void GainCalibrationExecute()
 
             for (ii = 0; ii < lSizePx; ii++)
             {
-                us = (ushort)(*pointerToFirstBuffer * iArrayInt[ii]);
+                us = (ushort)Math.Min(*pointerToFirstBuffer * iArrayInt[ii], 16383F);
 
                 if (us < 0)
                     us = 0;
