@@ -1897,7 +1897,7 @@ private unsafe void DarkCalibrationGenerate()
 
             for (int i = 0; i < (m_Buffers.Height * m_Buffers.Width); i++)
             {
-                *pointerToMemory = (ushort)((*pointerToMemory + *pointerToFirstBuffer) / 2);
+                *pointerToMemory = (ushort)((*pointerToMemory * iBuffIndex + *pointerToFirstBuffer) / (iBuffIndex + 1));
                 pointerToFirstBuffer++;
                 pointerToMemory++;
             }
