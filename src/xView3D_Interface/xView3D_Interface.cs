@@ -2469,6 +2469,7 @@ private void StartThread()
 private void button_Thread_Click(object sender, EventArgs e)
 {
     StartThread();
+    button_Thread.Enabled = false;
 }
 
 ////////////////////////////////////////////////////////////////////////////////////////
