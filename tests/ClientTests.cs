@@ -110,7 +110,7 @@ public class ClientTests
     }
 
     [Fact]
-    public void Start_freeze_and_stop_acquisition()
+    public void Start_freeze_and_stop_acquisition_then_save_with_no_exposure()
     {
         using (Interface app = new Interface())
         {
@@ -123,6 +123,11 @@ public class ClientTests
             app.Status(bits => (bits & 3) == Grabbing);
             app.Post(1308);
             app.Status(bits => (bits & 3) == NotGrabbing);
+
+            // no frame was stored: the buffer is empty
+            app.Post(1357);
+            Interface.WaitFor(() => Interface.Log().Contains("SaveBufferToDisk - Save Done"));
+            Assert.Equal(0, new FileInfo(Interface.Folder + "Images/Buffer/AcquiredBuffer_1.bin").Length);
         }
     }
 

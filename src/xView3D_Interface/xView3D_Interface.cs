@@ -2198,6 +2198,11 @@ private unsafe void SaveBufferToDisk()
     {
         iBufferSize = m_FullMemoryBufferSize;
     }
+    else if (iBufferSize < 0)
+    {
+        // no frame stored yet
+        iBufferSize = 0;
+    }
 
     AddLOGMessage("SaveBufferToDisk - Buffer size: " + iBufferSize.ToString());
     byte[] bImgBufferArray = new byte[iBufferSize];
