@@ -599,7 +599,7 @@ namespace xView3D_Interface
 
                 case 2:
                     m_ConfigFileName = m_FolderSensorFiles + "\\2DModeF.ccf";
-                    this.rImageZoom = (float)(0.25F);
+                    this.rImageZoom = 0.25F;
                     m_FrameRateParameter = this.m_FrameRateParameter2D;
                     m_GainParameter = (int)(m_GainParameter2D / m_rGainConversion);
                     m_bIs3DExam = false;
@@ -610,7 +610,7 @@ namespace xView3D_Interface
 
                 case 3:
                     m_ConfigFileName = m_FolderSensorFiles + "\\2DModeT.ccf";
-                    this.rImageZoom = (float)(0.25F);
+                    this.rImageZoom = 0.25F;
                     m_FrameRateParameter = this.m_FrameRateParameter2D;
                     m_GainParameter = (int)(m_GainParameter2D / m_rGainConversion);
                     m_bIs3DExam = false;
@@ -621,7 +621,7 @@ namespace xView3D_Interface
 
                 case 4:
                     m_ConfigFileName = m_FolderSensorFiles + "\\3DModeF_B1.ccf";
-                    this.rImageZoom = (float)(0.25F);
+                    this.rImageZoom = 0.25F;
                     m_FrameRateParameter = this.m_FrameRateParameter3D;
                     m_GainParameter = (int)(m_GainParameter3D / m_rGainConversion);
                     m_bIs3DExam = true;
@@ -920,7 +920,7 @@ namespace xView3D_Interface
 
             if (bMemoryIsAllocated)
             {
-                Memory.Free((void*)MemoryFullBlock);
+                Memory.Free(MemoryFullBlock);
                 MemoryFullBlock = null;
 
                 Memory.Free(m_CalibrationFullBlock);
@@ -1193,7 +1193,7 @@ namespace xView3D_Interface
         {
             if (bMemoryIsAllocated)
             {
-                Memory.Free((void*)MemoryFullBlock);
+                Memory.Free(MemoryFullBlock);
                 MemoryFullBlock = null;
 
                 Memory.Free(m_CalibrationFullBlock);
@@ -1265,7 +1265,7 @@ namespace xView3D_Interface
                 int iOffsetToSet;
 
                 m_Buffers.GetAddress(m_Buffers.Index, out AddressOfBuffer);
-                pointerToFirstBuffer = (ushort*)(void*)(System.IntPtr)AddressOfBuffer;
+                pointerToFirstBuffer = (ushort*)AddressOfBuffer;
 
                 pointerToMemory = m_CalibrationFullBlock;
 
@@ -1288,7 +1288,7 @@ namespace xView3D_Interface
 
 
                 m_Buffers.GetAddress(m_Buffers.Index, out AddressOfBuffer);
-                pointerToFirstBuffer = (ushort*)(void*)(System.IntPtr)AddressOfBuffer;
+                pointerToFirstBuffer = (ushort*)AddressOfBuffer;
 
                 pointerToMemory = this.MemoryFullBlock;
 
@@ -2021,7 +2021,7 @@ private unsafe void Dalsa_GainCalibrationExecute()
             for (jj = 0; jj < iSingleBufferLentgh; jj++)
             {
                 if (gainArray[jj] != 0)
-                    usVal = (float)((float)(*pointerToFirstBuffer) / (float)gainArray[jj]);
+                    usVal = (float)*pointerToFirstBuffer / gainArray[jj];
                 else
                     usVal = 0;
                 usVal = usVal * this.m_GainMultiplyVal;
