@@ -521,8 +521,6 @@ namespace xView3D_Interface
             }
             else
             {
-                System.DateTime now = System.DateTime.UtcNow;
-                long currentMillis = now.Ticks / TimeSpan.TicksPerMillisecond;
                 if (!m_bXRayFinished)
                 {
                     if (((iAverage - m_ImgAverage) >= this.m_XrayGAP) && (iTotalAcquiredFrames >= m_IgnoreFrameCount))
@@ -1137,7 +1135,6 @@ namespace xView3D_Interface
 
             pictureValue = 0;
 
-            long lTotal = 0;
             long lTotalA = 0;
             long lTotalB = 0;
             long lTotalC = 0;
@@ -1153,10 +1150,10 @@ namespace xView3D_Interface
 
             for (ii = 0; ii <= iLineSample; ii++)
             {
-                lTotal += *pImagePointer++;
+                lTotalA += *pImagePointer++;
             }
 
-            lAverA = lTotal / (iLineSample);
+            lAverA = lTotalA / (iLineSample);
 
             pImagePointer = (ushort*)address;
             pImagePointer += ((m_Buffers.Height / 2) * m_Buffers.Width);
@@ -1490,7 +1487,6 @@ namespace xView3D_Interface
 
                     case WM_SelectMode_ExamPhase:
                         {
-                            int iTemp = (int)msg.WParam;
                             m_FolderImages = m_FolderImagPh1;
                             m_iCurrExamPhase = 1;
 
@@ -2532,9 +2528,6 @@ private void paneldefects_DoubleClick(object sender, EventArgs e)
 
 private void timerChkFrames_Tick(object sender, EventArgs e)
 {
-    System.DateTime now = System.DateTime.UtcNow;
-    long timeActual = now.Ticks / TimeSpan.TicksPerMillisecond;
-
     long timeDiff;
 
     if (!m_bXRayOn)

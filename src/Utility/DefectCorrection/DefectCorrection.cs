@@ -357,10 +357,7 @@ namespace Utility.DefectCorrection
                             this.wDefectMap.RecenterAndCrop(nBufHeight, nStartLine);
                         }
 
-                        System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
-                        sw.Start();
                         this.wDefectMap.FillDefectVectors();
-                        sw.Stop();
                         m_bLoaded = true;
 
                     }
