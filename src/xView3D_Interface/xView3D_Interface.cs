@@ -224,7 +224,7 @@ namespace xView3D_Interface
 
             m_bIsInDarkCalibration = false;
 
-            m_2DFrameRate = 100;
+            m_2DFrameRate = m_2DDefFrameRate;
             m_FrameRateParameter = 429;
             m_GainMultiplyVal = 128.0F;
 
@@ -358,7 +358,7 @@ namespace xView3D_Interface
             reg.SubKey = m_RegistryKey;			//will be created, because it not exist
             reg.ShowError = false;
             reg.BaseRegistryKey = Microsoft.Win32.Registry.CurrentUser;
-            reg.Write("GrabStatus", (0).ToString());
+            reg.Write("GrabStatus", m_Status_OK.ToString());
         }
 
         void LoadConfiguration()
@@ -581,7 +581,7 @@ namespace xView3D_Interface
                     m_bIs3DExam = true;
                     m_bExternalTrigger = false;
                     m_bSensorModeSelected = true;
-                    this.m_XrayGAP = 256;
+                    this.m_XrayGAP = m_XrayGAP_3D;
                     break;
 
                 case 1:
@@ -592,7 +592,7 @@ namespace xView3D_Interface
                     m_bIs3DExam = true;
                     m_bExternalTrigger = true;
                     m_bSensorModeSelected = true;
-                    this.m_XrayGAP = 256;
+                    this.m_XrayGAP = m_XrayGAP_3D;
                     break;
 
                 case 2:
@@ -603,7 +603,7 @@ namespace xView3D_Interface
                     m_bIs3DExam = false;
                     m_bExternalTrigger = false;
                     m_bSensorModeSelected = true;
-                    this.m_XrayGAP = 256;
+                    this.m_XrayGAP = m_XrayGAP_2D;
                     break;
 
                 case 3:
@@ -614,7 +614,7 @@ namespace xView3D_Interface
                     m_bIs3DExam = false;
                     m_bExternalTrigger = true;
                     m_bSensorModeSelected = true;
-                    this.m_XrayGAP = 256;
+                    this.m_XrayGAP = m_XrayGAP_2D;
                     break;
 
                 case 4:
@@ -625,7 +625,7 @@ namespace xView3D_Interface
                     m_bIs3DExam = true;
                     m_bExternalTrigger = false;
                     m_bSensorModeSelected = true;
-                    this.m_XrayGAP = 256;
+                    this.m_XrayGAP = m_XrayGAP_3D;
                     break;
 
                 default:
@@ -1214,7 +1214,7 @@ namespace xView3D_Interface
 
             if (lSingleBufferSize <= 0 ||
                 lFullMemoryBufferSize + (long)(lFullMemoryBufferSize * 0.1) > int.MaxValue ||
-                3 * lSingleBufferSize + (long)(lFullMemoryBufferSize * 0.1) > int.MaxValue)
+                m_DarkFrameToAcquire * lSingleBufferSize + (long)(lFullMemoryBufferSize * 0.1) > int.MaxValue)
             {
                 return false;
             }
@@ -1230,7 +1230,7 @@ namespace xView3D_Interface
             //
             // allocate dark calibration blocks
             //
-            iSizeToAlloc = 3 * m_SingleBufferSize;
+            iSizeToAlloc = m_DarkFrameToAcquire * m_SingleBufferSize;
             iSizeToAlloc = iSizeToAlloc + (int)(m_FullMemoryBufferSize * 0.1);
 
             m_CalibrationFullBlock = (ushort*)Memory.Alloc(iSizeToAlloc);
@@ -1479,7 +1479,7 @@ namespace xView3D_Interface
                             LoadConfiguration();
                             if (!this.PrepareBuffers(m_ExpectedFrames))
                             {
-                                this.SetApplicationError(2);
+                                this.SetApplicationError(m_Status_GenericError);
                                 Application.Exit();
                             }
                         }
@@ -1768,7 +1768,7 @@ namespace xView3D_Interface
             if (!CreateNewObjects(0))
             {
                 bError = true;
-                SetApplicationError(1);
+                SetApplicationError(m_Status_NoSensor);
                 System.Windows.Forms.Application.Exit();
             }
 
@@ -1826,7 +1826,7 @@ void SelectAcqMode(int iMode, int iNumFrames)
 
         if (!CreateNewObjects(iMode))
         {
-            this.SetApplicationError(2);
+            this.SetApplicationError(m_Status_GenericError);
             Application.Exit();
         }
 
@@ -1841,7 +1841,7 @@ void SelectAcqMode(int iMode, int iNumFrames)
 
             if (!PrepareBuffers(m_ExpectedFrames))
             {
-                this.SetApplicationError(2);
+                this.SetApplicationError(m_Status_GenericError);
                 Application.Exit();
             }
         }
@@ -1885,7 +1885,7 @@ private unsafe void DarkCalibrationGenerate()
             pointerToMemory++;
         }
 
-        for (int iBuffIndex = 1; iBuffIndex < 3; iBuffIndex++)
+        for (int iBuffIndex = 1; iBuffIndex < m_DarkFrameToAcquire; iBuffIndex++)
         {
             pointerToFirstBuffer = m_CalibrationFullBlock;
             pointerToFirstBuffer = pointerToFirstBuffer + (iOffsetToSet * iBuffIndex);
@@ -1959,7 +1959,7 @@ private unsafe void Dalsa_GainCalibrationExecute()
         sGainFileName = m_FolderGCalib + "\\FGainCalib_3D_";
     else
     {
-        if (this.m_2DFrameRate == 100)
+        if (this.m_2DFrameRate == m_2DDefFrameRate)
             sGainFileName = m_FolderGCalib + "\\FGainCalib_2D_";
         else
             sGainFileName = m_FolderGCalib + "\\FGainCalib_2D_" + this.m_2DFrameRate.ToString() + "_";
