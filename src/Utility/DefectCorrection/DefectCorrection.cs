@@ -109,12 +109,12 @@ namespace Utility.DefectCorrection
             {
                 return false;
             }
-            // Size check: one bit per map pixel, rounded up to whole bytes (1024 / 128 = 8 pixels
+            // Size check: one bit per map pixel, rounded up to whole bytes (8 pixels
             // per byte), plus the 32-byte header. Example: a 2356 x 1024 map has 2,412,544 bits,
             // which is 301,568 data bytes, so the file must be 301,600 bytes long. It compares
             // against the binned map size, so the stored bitmap has to be binned the same way as
             // the header type says.
-            if (this.Data.Length != (this.MapWidth * this.MapHeight + 7) / (1024 / 128) + HeaderLength)
+            if (this.Data.Length != (this.MapWidth * this.MapHeight + 7) / 8 + HeaderLength)
             {
                 return false;
             }
@@ -141,7 +141,7 @@ namespace Utility.DefectCorrection
             int length = this.MapWidth*this.MapHeight;
             // Guards the bit reads below against a truncated buffer. The check is repeated here
             // because GetPixels does not depend on Read having run first.
-            if (this.Data.Length < HeaderLength + (length + 7) / (1024 / 128))
+            if (this.Data.Length < HeaderLength + (length + 7) / 8)
             {
                 return false;
             }
@@ -151,7 +151,7 @@ namespace Utility.DefectCorrection
                 for (int x = 0; x < this.MapWidth; ++x)
                 {
                     int ind = y * this.MapWidth + x;
-                    byte b = Data[HeaderLength + ind / (1024 / 128)];
+                    byte b = Data[HeaderLength + ind / 8];
                     // Bits are packed MSB first: pixel index 0 is bit 7 of the first data byte,
                     // and index 9 is bit 6 of the second.
                     bool bSet = ((b & (1 << (7 - ind % 8))) != 0);
