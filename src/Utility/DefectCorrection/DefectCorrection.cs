@@ -100,8 +100,6 @@ namespace Utility.DefectCorrection
             using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 this.Data = new byte[fs.Length];
-                // Returns false without reading when the map has no pixels set, and sets none
-                // beyond the capacity of the pixels array.
                 fs.Read(this.Data, 0, (int)fs.Length);
             }
             // Check if everything in header is consistent witho the data
