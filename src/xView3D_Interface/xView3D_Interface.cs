@@ -910,7 +910,7 @@ namespace xView3D_Interface
         /// <summary>
         /// Clean up
         /// </summary>
-        private unsafe void GigECameraDemoDlg_FormClosed(object sender, FormClosingEventArgs e)
+        private unsafe void GigECameraDemoDlg_FormClosing(object sender, FormClosingEventArgs e)
         {
             AddLOGMessage("Application done", true);
             DestroyObjects();
@@ -2275,7 +2275,7 @@ private void button_SaveBuffer_Click(object sender, EventArgs e)
 }
 
 ////////////////////////////////////////////////////////////////////////////////////
-private void button1_Click(object sender, EventArgs e)
+private void button_DarkGenerate_Click(object sender, EventArgs e)
 {
     this.DarkCalibrationGenerate();
     this.SaveCalibToDisk();
@@ -2355,7 +2355,7 @@ private void SetFormSize(bool bInitial)
 }
 
 ////////////////////////////////////////////////////////////////////////////////////
-private void button1_Click_1(object sender, EventArgs e)
+private void button1_Click(object sender, EventArgs e)
 {
     Reconstruction.MyMessage("Pippo");
 }
@@ -2953,7 +2953,7 @@ private void panel_Commands_DoubleClick(object sender, EventArgs e)
             this.button1.TabIndex = 19;
             this.button1.Text = "Message";
             this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click_1);
+            this.button1.Click += new System.EventHandler(this.button1_Click);
             // 
             // label_Status
             // 
@@ -3111,7 +3111,7 @@ private void panel_Commands_DoubleClick(object sender, EventArgs e)
             this.button_DarkGenerate.TabIndex = 18;
             this.button_DarkGenerate.Text = "D Calib Create";
             this.button_DarkGenerate.UseVisualStyleBackColor = true;
-            this.button_DarkGenerate.Click += new System.EventHandler(this.button1_Click);
+            this.button_DarkGenerate.Click += new System.EventHandler(this.button_DarkGenerate_Click);
             // 
             // groupBox_Acquisition_Control
             // 
@@ -3222,7 +3222,7 @@ private void panel_Commands_DoubleClick(object sender, EventArgs e)
             this.Name = "xView3DDlg";
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "xView 3D";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.GigECameraDemoDlg_FormClosed);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.GigECameraDemoDlg_FormClosing);
             this.Load += new System.EventHandler(this.GigECameraDemoDlg_Load);
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.GigECameraDemoDlg_Paint);
             this.toolStrip_main.ResumeLayout(false);
