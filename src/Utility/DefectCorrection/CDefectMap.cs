@@ -169,10 +169,10 @@ namespace Utility.DefectCorrection
         /// </summary>
         public unsafe int FillDeltaQualifier(ushort* MemoryFullBlock, int iBufCount, int nSingleBufSize)
         {
-            int nNorth, nSouth, nEast;
+            int nFar, nNear, nEstimate;
             int nIncrementI = 0, nIncrementJ = 0;
-            int nDefectNorth, nDefectSouth;
-            int nDefectEast;
+            int nFarOpposite, nNearOpposite;
+            int nEstimateOpposite;
             int i, j, k;
 
             for (k = 0; k < iBufCount; k++)
@@ -236,26 +236,26 @@ namespace Utility.DefectCorrection
 
                                 for (int l = 0; l < 5; l++)
                                 {
-                                    nNorth = *(fptrCurrentBuffer + ((nCurrentDefectY + nIncrementJ * 2) * imgWidth + (nCurrentDefectX + nIncrementI * 2)));
-                                    nDefectNorth = *(fptrCurrentBuffer + ((nCurrentDefectY + nIncrementJ) * imgWidth + (nCurrentDefectX + nIncrementI)));
+                                    nFar = *(fptrCurrentBuffer + ((nCurrentDefectY + nIncrementJ * 2) * imgWidth + (nCurrentDefectX + nIncrementI * 2)));
+                                    nNear = *(fptrCurrentBuffer + ((nCurrentDefectY + nIncrementJ) * imgWidth + (nCurrentDefectX + nIncrementI)));
 
                                     // When the map flags the opposite pixel, the value already
                                     // taken from the other side stands in for it instead of being
                                     // read.
-                                    nEast = wDefectVector[i].nVectorMap[4, j] == true ? nNorth : *(fptrCurrentBuffer + ((nCurrentDefectY - nIncrementJ * 2) * imgWidth + (nCurrentDefectX - nIncrementI * 2)));
-                                    nDefectEast = wDefectVector[i].nVectorMap[3, j] == true ? nEast : *(fptrCurrentBuffer + ((nCurrentDefectY - nIncrementJ) * imgWidth + (nCurrentDefectX - nIncrementI)));
+                                    nFarOpposite = wDefectVector[i].nVectorMap[4, j] == true ? nFar : *(fptrCurrentBuffer + ((nCurrentDefectY - nIncrementJ * 2) * imgWidth + (nCurrentDefectX - nIncrementI * 2)));
+                                    nNearOpposite = wDefectVector[i].nVectorMap[3, j] == true ? nFarOpposite : *(fptrCurrentBuffer + ((nCurrentDefectY - nIncrementJ) * imgWidth + (nCurrentDefectX - nIncrementI)));
 
                                     // Each side is extrapolated from its near and far pixel.
                                     // Example: far 100 and near 120 give 120 + 20/2 = 130; far 110
                                     // and near 116 give 116 + 3 = 119. Delta is then 11 and
                                     // gradient (130 + 119) / 2 = 124, with integer division. A
                                     // falling side falls on: far 120 and near 100 give 100 - 10 = 90.
-                                    nDefectSouth = nDefectNorth + (nDefectNorth - nNorth) / 2; // current +1
-                                    nSouth = nDefectEast + (nDefectEast - nEast) / 2;  // current +2
+                                    nEstimate = nNear + (nNear - nFar) / 2; // current +1
+                                    nEstimateOpposite = nNearOpposite + (nNearOpposite - nFarOpposite) / 2;  // current +2
 
-                                    wDefectVector[i].nDelta[j] = Math.Abs(nDefectSouth - nSouth);
+                                    wDefectVector[i].nDelta[j] = Math.Abs(nEstimate - nEstimateOpposite);
                                     // kept within the range of a 16-bit pixel
-                                    wDefectVector[i].nGradient[j] = Math.Max(0, Math.Min((nDefectSouth + nSouth) / 2, ushort.MaxValue));
+                                    wDefectVector[i].nGradient[j] = Math.Max(0, Math.Min((nEstimate + nEstimateOpposite) / 2, ushort.MaxValue));
                                 }
                             }
                         } // End direction loop
