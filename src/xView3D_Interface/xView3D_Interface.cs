@@ -2078,10 +2078,10 @@ private unsafe void GainCalibrationExecute()
         ws.Read(tempbyte, 0, iSizeToLoad);
         ws.Close();
 
-        float[] iArrayInt = new float[(iSizeToLoad / 4)];
+        float[] gainArray = new float[(iSizeToLoad / 4)];
 
         // byteBuffer to floatBuffer
-        System.Buffer.BlockCopy(tempbyte, 0, iArrayInt, 0, iSizeToLoad);
+        System.Buffer.BlockCopy(tempbyte, 0, gainArray, 0, iSizeToLoad);
 
         lSizePx = m_Buffers.Height * m_Buffers.Width;
 
@@ -2092,7 +2092,7 @@ private unsafe void GainCalibrationExecute()
 
             for (ii = 0; ii < lSizePx; ii++)
             {
-                us = (ushort)Math.Min(*pointerToFirstBuffer * iArrayInt[ii], 16383F);
+                us = (ushort)Math.Min(*pointerToFirstBuffer * gainArray[ii], 16383F);
 
                 if (us < 0)
                     us = 0;

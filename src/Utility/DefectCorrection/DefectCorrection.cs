@@ -226,7 +226,7 @@ namespace Utility.DefectCorrection
         {
             string strLine;
             int nDefectsFound = 0;
-            int numPixelsFound = 0;
+            int nDefectName = 0;
             int nRetVal = -1;
             bool bDefectMapFileLoaded = false;
 
@@ -322,7 +322,7 @@ namespace Utility.DefectCorrection
                             // the column, the row, the sensor column and the sensor row. The name
                             // value is parsed only as a format check.
                             string[] strFields = strLine.Split(',');
-                            numPixelsFound = Convert.ToInt32(strLine.Substring(0, 7));     // rad_NNN
+                            nDefectName = Convert.ToInt32(strLine.Substring(0, 7));     // rad_NNN
                             this.wDefectMap.nDefectPix[nDefectsFound, 0] = Convert.ToInt32(strFields[1]);         // Col
                             this.wDefectMap.nDefectPix[nDefectsFound, 1] = Convert.ToInt32(strFields[2]);    // Row
                             nDefectsFound++;
