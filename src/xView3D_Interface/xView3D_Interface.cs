@@ -111,8 +111,8 @@ namespace xView3D_Interface
         private string m_FolderBuffer;
         private string m_FolderDCalib;
         private string m_FolderGCalib;
-        private string m_Folder3DRecostructionMain;
-        private string m_Folder3DRecostructionImages;
+        private string m_Folder3DReconstructionMain;
+        private string m_Folder3DReconstructionImages;
         private string m_FolderSensorFiles;
 
         private bool bAcquisitionClosed;
@@ -133,7 +133,7 @@ namespace xView3D_Interface
         private int iConnectedClient;
         private bool m_DarkCalibExecuted;
         private bool m_GainCalibExecuted;
-        private bool m_bCanCloseBeforLastFrame;
+        private bool m_bCanCloseBeforeLastFrame;
 
         private int m_AcquiredFrames;
         private int m_LastAcquiredFrame;
@@ -191,8 +191,8 @@ namespace xView3D_Interface
             m_FolderDCalib = m_FolderMain + "\\DarkCalib";
             m_FolderGCalib = m_FolderMain + "\\GainCalib";
             m_FolderSensorFiles = m_FolderMain + "\\Sensor";
-            m_Folder3DRecostructionMain = m_FolderMain + "\\3DOptions";
-            m_Folder3DRecostructionImages = m_FolderMain + "\\3DOptions\\Images";
+            m_Folder3DReconstructionMain = m_FolderMain + "\\3DOptions";
+            m_Folder3DReconstructionImages = m_FolderMain + "\\3DOptions\\Images";
 
             // Set initial state
             m_bSettingSensorMode = false;
@@ -421,7 +421,7 @@ namespace xView3D_Interface
         {
             //
             //  2. Check end cycle
-            if (m_bIs3DExam || m_bIsAlignMode || m_bCanCloseBeforLastFrame || bCloseNow)
+            if (m_bIs3DExam || m_bIsAlignMode || m_bCanCloseBeforeLastFrame || bCloseNow)
             {
                 if (Math.Abs(iAverage - m_ImgAverage) < this.m_XrayGAP || bCloseNow)
                 {
@@ -1583,11 +1583,11 @@ namespace xView3D_Interface
                         int iNotWait = (int)msg.WParam;
 
                         if (iNotWait == 0)
-                            m_bCanCloseBeforLastFrame = true;
+                            m_bCanCloseBeforeLastFrame = true;
                         else
-                            m_bCanCloseBeforLastFrame = false;
+                            m_bCanCloseBeforeLastFrame = false;
 
-                        if (m_bCanCloseBeforLastFrame)
+                        if (m_bCanCloseBeforeLastFrame)
                             labelCloseBefore.Text = "yes";
                         else
                             labelCloseBefore.Text = "no";
@@ -1673,16 +1673,16 @@ namespace xView3D_Interface
                 System.IO.Directory.CreateDirectory(m_FolderGCalib);
             }
 
-            if (!System.IO.Directory.Exists(m_Folder3DRecostructionMain))
+            if (!System.IO.Directory.Exists(m_Folder3DReconstructionMain))
             {
                 // create the directory
-                System.IO.Directory.CreateDirectory(m_Folder3DRecostructionMain);
+                System.IO.Directory.CreateDirectory(m_Folder3DReconstructionMain);
             }
 
-            if (!System.IO.Directory.Exists(m_Folder3DRecostructionImages))
+            if (!System.IO.Directory.Exists(m_Folder3DReconstructionImages))
             {
                 // create the directory
-                System.IO.Directory.CreateDirectory(m_Folder3DRecostructionImages);
+                System.IO.Directory.CreateDirectory(m_Folder3DReconstructionImages);
             }
 
             if (!System.IO.Directory.Exists(m_FolderImages))
@@ -1725,13 +1725,13 @@ namespace xView3D_Interface
                 file.Delete();
             }
 
-            System.IO.DirectoryInfo di4 = new System.IO.DirectoryInfo(m_Folder3DRecostructionMain);
+            System.IO.DirectoryInfo di4 = new System.IO.DirectoryInfo(m_Folder3DReconstructionMain);
             foreach (System.IO.FileInfo file in di4.GetFiles())
             {
                 file.Delete();
             }
 
-            System.IO.DirectoryInfo di5 = new System.IO.DirectoryInfo(m_Folder3DRecostructionImages);
+            System.IO.DirectoryInfo di5 = new System.IO.DirectoryInfo(m_Folder3DReconstructionImages);
             foreach (System.IO.FileInfo file in di5.GetFiles())
             {
                 file.Delete();
@@ -1983,21 +1983,21 @@ private unsafe void Dalsa_GainCalibrationExecute()
         // byteBuffer to array gainArray
         System.Buffer.BlockCopy(tempbyte1, 0, gainArray, 0, iSizeToLoad);
 
-        int iSingleBufferLentgh = m_Buffers.Height * m_Buffers.Width;
+        int iSingleBufferLength = m_Buffers.Height * m_Buffers.Width;
         float rTotInsert = 0.0F;
 
         // Find center gray level value
-        for (jj = 0; jj < iSingleBufferLentgh; jj++)
+        for (jj = 0; jj < iSingleBufferLength; jj++)
         {
             rTotInsert += gainArray[jj];
         }
 
-        rTotInsert = rTotInsert / iSingleBufferLentgh;
+        rTotInsert = rTotInsert / iSingleBufferLength;
 
         // find peak level
         ushort iMaxValue = 0;
         ushort iTempValue = 0;
-        for (jj = 0; jj < iSingleBufferLentgh; jj++)
+        for (jj = 0; jj < iSingleBufferLength; jj++)
         {
             iTempValue = gainArray[jj];
             if (iTempValue > iMaxValue)
@@ -2012,9 +2012,9 @@ private unsafe void Dalsa_GainCalibrationExecute()
         {
 
             pointerToFirstBuffer = this.MemoryFullBlock;
-            pointerToFirstBuffer = pointerToFirstBuffer + (iSingleBufferLentgh * kk);
+            pointerToFirstBuffer = pointerToFirstBuffer + (iSingleBufferLength * kk);
 
-            for (jj = 0; jj < iSingleBufferLentgh; jj++)
+            for (jj = 0; jj < iSingleBufferLength; jj++)
             {
                 if (gainArray[jj] != 0)
                     usVal = (float)*pointerToFirstBuffer / gainArray[jj];
@@ -2125,7 +2125,7 @@ private unsafe void DarkCalibrationExecute()
     ushort* pointerToMemory;
     int ii;
 
-    int iSingleBufferLentgh = m_Buffers.Height * m_Buffers.Width;
+    int iSingleBufferLength = m_Buffers.Height * m_Buffers.Width;
 
 
     for (int kk = 0; kk < this.m_LastAcquiredFrame; kk++)
@@ -2133,12 +2133,12 @@ private unsafe void DarkCalibrationExecute()
         pointerToMemory = m_CalibrationSingleBlock;
 
         pointerToFirstBuffer = MemoryFullBlock;
-        pointerToFirstBuffer = pointerToFirstBuffer + (iSingleBufferLentgh * kk);
+        pointerToFirstBuffer = pointerToFirstBuffer + (iSingleBufferLength * kk);
 
         int iPixelResult;
         unsafe
         {
-            for (ii = 0; ii < iSingleBufferLentgh; ii++)
+            for (ii = 0; ii < iSingleBufferLength; ii++)
             {
                 iPixelResult = *pointerToFirstBuffer - *pointerToMemory;
                 if (iPixelResult < 0)
@@ -2363,7 +2363,7 @@ private void button1_Click(object sender, EventArgs e)
 ////////////////////////////////////////////////////////////////////////////////////
 private unsafe void button2_Click(object sender, EventArgs e)
 {
-    string sFileIni = m_Folder3DRecostructionMain + "\\Parameters.ini";
+    string sFileIni = m_Folder3DReconstructionMain + "\\Parameters.ini";
 
     System.Windows.Forms.MessageBox.Show(sFileIni);
 
